@@ -12,7 +12,7 @@ namespace ObveLia
     /// Desktop backup manager.
     ///
     /// Asks the server for a backup by running a same-origin fetch of /api/backup in the page
-    /// context via ExecuteScriptAsync, so the page's own cookies are used and HttpOnly cookies
+    /// context via Runtime.evaluate, so the page's own cookies are used and HttpOnly cookies
     /// never have to be touched from managed code.
     ///
     /// The snapshot is then downloaded and saved to the "backups" folder under the config
@@ -49,11 +49,12 @@ namespace ObveLia
             // First backup 5 minutes after launch, then every 24h.
             try
             {
-                // Any exception is swallowed, because an unhandled one in a timer callback would
-                // end the process.
-                _timer = new Timer(async _ =>
+                // The timer ticks on a pool thread and the web view is usable only on the UI
+                // thread, so the backup is handed to it. Any exception is swallowed, because an
+                // unhandled one in a timer callback would end the process.
+                _timer = new Timer(_ =>
                 {
-                    try { await RunBackupAsync(automatic: true); } catch { }
+                    try { _web.BeginInvoke(new Action(async () => { try { await RunBackupAsync(automatic: true); } catch { } })); } catch { }
                 }, null, TimeSpan.FromMinutes(5), TimeSpan.FromHours(24));
             }
             catch { }
@@ -91,11 +92,8 @@ namespace ObveLia
     return JSON.stringify({ status: r.status, body: t });
   } catch(e) { return JSON.stringify({ status: 0, body: String(e) }); }
 })()";
-                var raw = await _web.CoreWebView2.ExecuteScriptAsync(postJs);
-                // ExecuteScriptAsync returns the script's result as JSON, and the script itself
-                // returns a JSON string, so the outer layer decodes to a string and the inner one
-                // is parsed again.
-                var doubly = JsonSerializer.Deserialize<string>(raw);
+                // The script itself returns a JSON string, which is parsed again.
+                var doubly = await EvaluateAsync(postJs);
                 var el = JsonDocument.Parse(doubly).RootElement;
                 int status = el.GetProperty("status").GetInt32();
                 string body = el.GetProperty("body").GetString();
@@ -136,8 +134,7 @@ namespace ObveLia
     return JSON.stringify({ ok:true, b64: btoa(bin) });
   } catch(e) { return JSON.stringify({ ok:false, error:String(e) }); }
 })()";
-                var raw2 = await _web.CoreWebView2.ExecuteScriptAsync(getJs);
-                var dw = JsonSerializer.Deserialize<string>(raw2);
+                var dw = await EvaluateAsync(getJs);
                 var doc2 = JsonDocument.Parse(dw).RootElement;
                 if (doc2.TryGetProperty("ok", out var okEl) && okEl.GetBoolean())
                 {
@@ -167,6 +164,17 @@ namespace ObveLia
             finally { _busy = false; }
         }
 
+        /// <summary>
+        /// Runs the script in the page and returns the string its promise resolves to. This goes
+        /// through the DevTools protocol because ExecuteScriptAsync does not wait for a promise.
+        /// </summary>
+        private async Task<string> EvaluateAsync(string js)
+        {
+            var raw = await _web.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate",
+                JsonSerializer.Serialize(new { expression = js, awaitPromise = true, returnByValue = true }));
+            return JsonDocument.Parse(raw).RootElement.GetProperty("result").GetProperty("value").GetString();
+        }
+
         private bool IsInBackupsDir(string path)
         {
             // The trailing separator stops a sibling such as "backups2" from matching the
@@ -178,17 +186,18 @@ namespace ObveLia
         }
 
         /// <summary>
-        /// Only files matching this slug's pattern are pruned, so other companies' copies are left
-        /// alone. Files are ordered by creation time, newest first, and every file past index keep
-        /// is deleted; with keep 30 and 32 files, the two oldest go. A failed delete is skipped and
-        /// retried on the next run.
+        /// Only files matching this slug's pattern, with no further '_' in the id, are pruned, so
+        /// other companies' copies are left alone ("acme_eu_7.db" too when pruning "acme"). Files
+        /// are ordered by creation time, newest first, and every file past index keep is deleted;
+        /// with keep 30 and 32 files, the two oldest go. A failed delete is skipped and retried on
+        /// the next run.
         /// </summary>
         private void TrimLocal(string slug, int keep)
         {
             try
             {
                 var di = new DirectoryInfo(_backupsDir);
-                var files = di.GetFiles(slug + "_*.db");
+                var files = Array.FindAll(di.GetFiles(slug + "_*.db"), f => f.Name.IndexOf('_', slug.Length + 1) < 0);
                 Array.Sort(files, (a, b) => b.CreationTimeUtc.CompareTo(a.CreationTimeUtc));
                 for (int i = keep; i < files.Length; i++)
                 {

@@ -62,8 +62,9 @@ public class LocalServer
             HttpListenerContext ctx;
             try { ctx = _listener!.GetContext(); }
             catch { break; }
-            // Exceptions are swallowed here so a failing request can't crash the process.
-            ThreadPool.QueueUserWorkItem(_ => { try { Handle(ctx); } catch { } });
+            // A failing request gets a 500 and is closed; exceptions are swallowed here so it
+            // can't crash the process.
+            ThreadPool.QueueUserWorkItem(_ => { try { Handle(ctx); } catch { try { ctx.Response.StatusCode = 500; ctx.Response.Close(); } catch { } } });
         }
     }
 

@@ -18,12 +18,16 @@ namespace Microsoft.Web.WebView2.WinForms
         private Uri? _source;
         private string _status = "";
 
-        public CoreWebView2? CoreWebView2 { get; private set; }
+        private CoreWebView2? _core;
+
+        /// <summary>As with the real control, usable only on the thread that made the window.</summary>
+        public CoreWebView2? CoreWebView2 => InvokeRequired
+            ? throw new InvalidOperationException("CoreWebView2 can only be accessed from the UI thread.") : _core;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
 
         public Task EnsureCoreWebView2Async()
         {
-            CoreWebView2 ??= new CoreWebView2(this);
+            _core ??= new CoreWebView2(this);
             return Task.CompletedTask;
         }
 
@@ -75,15 +79,19 @@ namespace Microsoft.Web.WebView2.Core
 
         internal CoreWebView2(WinForms.WebView2 web) { _web = web; }
 
-        /// <summary>Runs the script in the page's context and returns its result, awaited if a
-        /// promise, as JSON.</summary>
-        public Task<string> ExecuteScriptAsync(string script) => Task.Run(() =>
+        /// <summary>Only Runtime.evaluate: the expression runs in the page's context, its promise
+        /// is awaited if awaitPromise is set, and the value comes back under result.value.</summary>
+        public Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson) => Task.Run(() =>
         {
+            if (methodName != "Runtime.evaluate") throw new NotSupportedException(methodName);
+            var ps = JsonDocument.Parse(parametersAsJson).RootElement;
             var engine = new Engine(o => o.CatchClrExceptions());
             engine.SetValue("__fetch", new Func<string, string, FetchResult>(Fetch));
             engine.SetValue("btoa", new Func<string, string>(s => Convert.ToBase64String(Latin1.GetBytes(s))));
             engine.Execute(Prelude);
-            return JsonSerializer.Serialize(engine.Evaluate(script).UnwrapIfPromise().ToObject());
+            var value = engine.Evaluate(ps.GetProperty("expression").GetString()!);
+            if (ps.TryGetProperty("awaitPromise", out var wait) && wait.GetBoolean()) value = value.UnwrapIfPromise();
+            return JsonSerializer.Serialize(new { result = new { type = value.Type.ToString().ToLowerInvariant(), value = value.ToObject() } });
         });
 
         private FetchResult Fetch(string url, string initJson)

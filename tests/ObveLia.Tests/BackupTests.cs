@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Web.WebView2.WinForms;
 using ObveLia;
 using Server;
@@ -50,6 +51,33 @@ public class BackupTests : IDisposable
         Assert.Equal("✓ Backed up (local + cloud)", await Backup());
         var copy = Assert.Single(Directory.GetFiles(_backup.BackupsDir, "acme_*.db"));
         Assert.Equal(File.ReadAllBytes(Path.Combine(_serverData, "acme.db")), File.ReadAllBytes(copy));
+    }
+
+    [Fact]
+    public void AutoBackupRunsOnTheWindowThread()
+    {
+        // This thread makes the web view's window and pumps its messages, as the app's UI thread.
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
+        try
+        {
+            _ = _web.Handle;
+            _web.EnsureCoreWebView2Async().Wait();
+            var opened = Open("/t/acme/");
+            Pump(() => opened.IsCompleted);
+            _backup.StartAuto();
+            // The first tick is due in 5 minutes; bring it forward.
+            ((Timer)typeof(BackupManager).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_backup)).Change(0, Timeout.Infinite);
+            Pump(() => _messages.Contains("✓ Backed up (local + cloud)"));
+            Assert.Single(Directory.GetFiles(_backup.BackupsDir, "acme_*.db"));
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
+    }
+
+    private static void Pump(Func<bool> done)
+    {
+        for (var end = DateTime.Now.AddSeconds(20); !done() && DateTime.Now < end; Thread.Sleep(10))
+            System.Windows.Forms.Application.DoEvents();
     }
 
     [Fact]
