@@ -86,15 +86,15 @@ namespace ObveLia
     const r = await fetch('" + EscapeJs("/t/" + slug + "/api/backup") + @"', {
       method:'POST', headers:{'Content-Type':'application/json'},
       credentials:'include',
-      body: JSON.stringify({ source:'" + EscapeJs(automatic ? "desktop" : "desktop") + @"', note:'" + EscapeJs(@"Desktop " + (automatic?"auto":"manual")) + @"' })
+      body: JSON.stringify({ source:'desktop', note:'" + EscapeJs("Desktop " + (automatic?"auto":"manual")) + @"' })
     });
     const t = await r.text();
     return JSON.stringify({ status: r.status, body: t });
   } catch(e) { return JSON.stringify({ status: 0, body: String(e) }); }
 })()";
                 // The script itself returns a JSON string, which is parsed again.
-                var doubly = await EvaluateAsync(postJs);
-                var el = JsonDocument.Parse(doubly).RootElement;
+                var postResult = await EvaluateAsync(postJs);
+                var el = JsonDocument.Parse(postResult).RootElement;
                 int status = el.GetProperty("status").GetInt32();
                 string body = el.GetProperty("body").GetString();
                 if (status != 200)
@@ -134,11 +134,11 @@ namespace ObveLia
     return JSON.stringify({ ok:true, b64: btoa(bin) });
   } catch(e) { return JSON.stringify({ ok:false, error:String(e) }); }
 })()";
-                var dw = await EvaluateAsync(getJs);
-                var doc2 = JsonDocument.Parse(dw).RootElement;
-                if (doc2.TryGetProperty("ok", out var okEl) && okEl.GetBoolean())
+                var downloadResult = await EvaluateAsync(getJs);
+                var download = JsonDocument.Parse(downloadResult).RootElement;
+                if (download.TryGetProperty("ok", out var okEl) && okEl.GetBoolean())
                 {
-                    var b64 = doc2.GetProperty("b64").GetString();
+                    var b64 = download.GetProperty("b64").GetString();
                     var bytes = Convert.FromBase64String(b64);
                     var path = Path.Combine(_backupsDir, slug + "_" + id + ".db");
                     // The id comes from the server and goes into a file name; this check keeps the
